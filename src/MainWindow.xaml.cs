@@ -963,7 +963,9 @@ namespace DataViewer
             Trace.WriteLine("get record from [" + startTime + "] to [" + endTime + "]");
             // Each record is a positional list. Index 3 is preferred for the label, falling back
             // to index 0, with index 1 appended. Indices 2 and 9 feed the version columns, 4 and 5
-            // the times, and 6 to 8 the log columns. A record with fewer than ten entries throws.
+            // the times, and 6 to 8 the log columns. Indices 0, 1, 3, 4 and 10 to 13 also go on
+            // the row for LogDiary_SelectionChanged. A record with fewer than fourteen entries
+            // throws.
             var updateDevices = mDataManager.GetRecordListByTime(startTime, endTime);
             foreach (var device in updateDevices)
             {
@@ -984,6 +986,13 @@ namespace DataViewer
                     Log_2 = device[8].Description,
                     BIOS_Ver = device[2].Description,
                     Drv_Ver = device[9].Description,
+                    Timestamp = device[4].Description,
+                    DeviceConnection = device[0].Description + " " + device[1].Description,
+                    Name = device[3].Description,
+                    EDID = device[10].Description,
+                    HubInstance = device[11].Description,
+                    PortNumber = device[12].Description,
+                    Desc = device[13].Description,
                 });
             }
         }
