@@ -1297,9 +1297,8 @@ namespace DataViewer
 
         /// <summary>
         /// This writes recursively. A child with its own items becomes a "(header)" section
-        /// heading, and each leaf writes the rows of every sibling whose header equals its own.
-        /// Leaves with the same header therefore write their rows once per matching sibling. A
-        /// blank line follows every child.
+        /// heading, and each leaf writes its own rows once, even where siblings share its header.
+        /// A blank line follows every child.
         /// </summary>
         private void writeTreeViewItems(StreamWriter writer, TreeViewItem parentItem)
         {
@@ -1323,7 +1322,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuAudio.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         // Only Tags that are List<DeviceInfo> are written. Nodes
                                         // tagged with any other type produce just the blank line.
@@ -1344,7 +1343,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuCamera.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1363,7 +1362,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuMonitor.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1382,7 +1381,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuKeyboard.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1401,7 +1400,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuMice.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1420,7 +1419,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuNet.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1439,7 +1438,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuImage.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1458,7 +1457,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuBiometric.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1477,7 +1476,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuHID.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
@@ -1496,7 +1495,7 @@ namespace DataViewer
                             {
                                 foreach (TreeViewItem item in itemMenuProblemDevice.Items)
                                 {
-                                    if (childItem.Header.ToString() == item.Header.ToString())
+                                    if (childItem == item)
                                     {
                                         if (childItem.Tag is List<DeviceInfo> tag)
                                         {
