@@ -45,6 +45,11 @@ namespace DataViewer
             "1024x768@60Hz", "1024x768@70Hz", "1024x768@75Hz", "1280x1024@75Hz", "1152x870@75Hz"
         };
 
+        /// <summary>
+        /// A standard timing's width to height, by the top two bits of its second byte.
+        /// </summary>
+        private static readonly int[][] STANDARD_TIMING_RATIOS = { new[] { 16, 10 }, new[] { 4, 3 }, new[] { 5, 4 }, new[] { 16, 9 } };
+
         private SQLiteConnection mConnection;
 
         private DataManager()
@@ -155,7 +160,7 @@ namespace DataViewer
                 }
 
                 int width = (b[i] + 31) * 8;
-                int[] ratio = new[] { new[] { 16, 10 }, new[] { 4, 3 }, new[] { 5, 4 }, new[] { 16, 9 } }[b[i + 1] >> 6];
+                int[] ratio = STANDARD_TIMING_RATIOS[b[i + 1] >> 6];
                 modes.Add(width + "x" + width * ratio[1] / ratio[0] + "@" + ((b[i + 1] & 0x3F) + 60) + "Hz");
             }
 
