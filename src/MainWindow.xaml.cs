@@ -323,7 +323,7 @@ namespace DataViewer
                                 // The key concatenates ID and name with no separator. For example,
                                 // ID "AB" with name "C" and ID "A" with name "BC" both give "ABC"
                                 // and collide.
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 // Connection values are compared with the enum member names, for
                                 // example "CONNECTED" and "DISCONNECTED". Any other status, such
@@ -393,7 +393,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -451,7 +451,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -531,7 +531,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -588,7 +588,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -645,7 +645,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -703,7 +703,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
                                     if (!connectedDevice.ContainsKey(fullID))
@@ -760,7 +760,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -817,7 +817,7 @@ namespace DataViewer
                                 string PNPDeviceID = device.FirstOrDefault(d => d.Field == DISTINCT_ID)?.Description;
                                 string name = device.FirstOrDefault(d => d.Field == NAME)?.Description;
 
-                                string fullID = PNPDeviceID.ToString() + name.ToString();
+                                string fullID = PNPDeviceID + name;
 
                                 if (PNPDeviceID != null && connection.Description.Equals(ConnectionStatus.CONNECTED.ToString()))
                                 {
@@ -1281,7 +1281,7 @@ namespace DataViewer
                 {
                     // The system section is written from mSystemInfos, so it reflects the last
                     // loaded snapshot even if a device is currently shown in the grid.
-                    writer.WriteLine("(SYSTEM_HEADER)");
+                    writer.WriteLine("(" + SYSTEM_HEADER + ")");
                     foreach (var item in mSystemInfos)
                     {
                         writer.WriteLine(item.Field + ": " + item.Description);
@@ -1542,8 +1542,10 @@ namespace DataViewer
 
         private void MainWindow_Closed(object sender, EventArgs e)
         {
-            // Buffered trace output is flushed before the listener and its file stream are closed,
-            // so the last lines are kept.
+            // Live polling is stopped first, since its foreground thread would keep the process
+            // alive. Buffered trace output is flushed before the listener and its file stream are
+            // closed, so the last lines are kept.
+            mCancellationTokenSource.Cancel();
             Trace.Flush();
             mLogListener.Close();
         }
