@@ -295,8 +295,7 @@ namespace DataViewer
                     // DataManager queries take.
                     if(string.IsNullOrEmpty(latestTimestampBase))
                     {
-                        DateTime currentTime = DateTime.Now;
-                        latestTimestampBase = currentTime.ToString("yyyyMMddHHmmss");
+                        latestTimestampBase = DateTime.Now.ToString("yyyyMMddHHmmss");
                     }
 
                     // maintain current device tree
@@ -417,8 +416,7 @@ namespace DataViewer
                                     itemMenuCamera.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -474,8 +472,7 @@ namespace DataViewer
                                     itemMenuMonitor.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -554,8 +551,7 @@ namespace DataViewer
                                     itemMenuKeyboard.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -611,8 +607,7 @@ namespace DataViewer
                                     itemMenuMice.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -668,8 +663,7 @@ namespace DataViewer
                                     itemMenuNet.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
 
                                 if (deviceName != null)
@@ -725,8 +719,7 @@ namespace DataViewer
                                     itemMenuImage.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -783,8 +776,7 @@ namespace DataViewer
                                     itemMenuBiometric.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -840,8 +832,7 @@ namespace DataViewer
                                     itemMenuHID.Visibility = Visibility.Visible;
                                 }
 
-                                string keyName = NAME;
-                                var deviceName = listInfo.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = listInfo.FirstOrDefault(d => d.Field == NAME);
                                 TreeViewItem tvi;
                                 if (deviceName != null)
                                 {
@@ -873,8 +864,7 @@ namespace DataViewer
                             // one device appear more than once.
                             foreach (var device in updateDevices)
                             {
-                                string keyName = NAME;
-                                var deviceName = device.FirstOrDefault(d => d.Field == keyName);
+                                var deviceName = device.FirstOrDefault(d => d.Field == NAME);
 
                                 // we dont display disconnected device here
                                 var connection = device.FirstOrDefault(d => d.Field == CONNECTION);
