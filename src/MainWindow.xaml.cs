@@ -486,18 +486,18 @@ namespace DataViewer
                                 // find out detailed monitor spec
                                 DateTime dateTime = DateTime.ParseExact(listInfo.FirstOrDefault(d => d.Field == TIMESTAMP).Description, "yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                                 string timeString = dateTime.ToString("yyyyMMddHHmmss");
-                                var edit = listInfo.FirstOrDefault(d => d.Field == EDID).Description;
-                                if(edit == null)
+                                var edid = listInfo.FirstOrDefault(d => d.Field == EDID).Description;
+                                if(edid == null)
                                 {
                                     // A missing EDID is passed on as an empty string rather than
                                     // null.
-                                    edit = "";
+                                    edid = "";
                                 }
 
                                 // The monitor specification is fetched once, while the tree is
                                 // built. It is not fetched again when the node is selected, so it
                                 // reflects this record's timestamp.
-                                List<DeviceInfo> monitor = mDataManager.GetSpecifiedMonitorInfo(timeString, edit);
+                                List<DeviceInfo> monitor = mDataManager.GetSpecifiedMonitorInfo(timeString, edid);
 
                                 tvi.Selected += (sender, e) =>
                                 {
@@ -989,17 +989,17 @@ namespace DataViewer
 
         private void onOpenFileClick(object sender, RoutedEventArgs e)
         {
-            OpenFileDialog saveFileDialog = new OpenFileDialog
+            OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 DefaultExt = ".db",
                 Filter = "Database Files (*.db)|*.db"
             };
 
-            bool? result = saveFileDialog.ShowDialog();
+            bool? result = openFileDialog.ShowDialog();
 
             if (result == true)
             {
-                string filePath = saveFileDialog.FileName;
+                string filePath = openFileDialog.FileName;
                 // The default view covers the hour before the newest device record. For example,
                 // an end stamp at hour 15 gives a start at hour 14 on the same day.
                 mDataManager.OpenDatabase(filePath);
@@ -1121,7 +1121,7 @@ namespace DataViewer
                 // its own range each tick.
                 StartDatetimeInput.IsEnabled = false;
                 EndDatetimeInput.IsEnabled = false;
-                refrechIcon.IsEnabled = false;
+                refreshIcon.IsEnabled = false;
 
                 // update every 0.5sec
                 var cancellationToken = mCancellationTokenSource.Token;
@@ -1186,7 +1186,7 @@ namespace DataViewer
                 colorResource.Color = Colors.Gray;
                 StartDatetimeInput.IsEnabled = true;
                 EndDatetimeInput.IsEnabled = true;
-                refrechIcon.IsEnabled = true;
+                refreshIcon.IsEnabled = true;
             }
         }
 
